@@ -14,6 +14,9 @@ namespace ZENNENEX.XBus.Host
         {
             Form host = new Form { Text = "XBus host" };
             TwoDMSpec spec = new TwoDMSpec();
+            // A failed start has already been shown and leaves no frame to embed.
+            if (spec.Form == null)
+                return;
             host.ClientSize = spec.Form.Size;
             host.Controls.Add(spec.Form);
             host.FormClosing += (sender, e) => spec.MainFormRelease();

@@ -41,7 +41,8 @@ namespace ZENNENEX.XBus.TwoDMContainer
 
         /// <summary>
         /// Environment setup must run before MainFormInitialize, which builds the form; if
-        /// initialization throws, _mainForm stays null and the lines that follow fail on it.
+        /// initialization throws, the error has been shown, _mainForm stays null and the form is not
+        /// set up.
         /// </summary>
         public TwoDMSpec()
         {            
@@ -50,6 +51,8 @@ namespace ZENNENEX.XBus.TwoDMContainer
             if (_mainForm == null || _mainForm.IsDisposed)
             {
                 MainFormInitialize();
+                if (_mainForm == null)
+                    return;
 
                 _mainForm.Load += new EventHandler(_mainForm_HostFrameLoaded);
                 this._mainForm.FormBorderStyle = FormBorderStyle.None;
@@ -335,6 +338,8 @@ namespace ZENNENEX.XBus.TwoDMContainer
 
         public void ReloadTask(string taskContent, string taskName)
         {
+            if (_mainForm == null)
+                return;
             XmlDocument doc = new XmlDocument();
             // A null resolver stops external entities and DTDs in the task XML from being fetched.
             doc.XmlResolver = null;
@@ -460,6 +465,8 @@ namespace ZENNENEX.XBus.TwoDMContainer
 
         public void StopTask()
         {
+            if (_mainForm == null)
+                return;
             // This calls the frame method directly, not through Invoke, so it runs on the caller's
             // thread.
             FrameMethod stopMethod = _mainForm.GetFrameMethod("StopTask", "ZENNENEX.Vispec.View.TaskPanel");
