@@ -89,10 +89,10 @@ namespace ZENNENEX.XBus.TwoDMContainer
             // a missing method is silently skipped.
             _mainForm.Invoke(new MethodInvoker(() =>
             {
-                FrameMethod setimgSzieMethod = _mainForm.GetFrameMethod("SetImageSize", "ZENNENEX.Vispec.View.CameraPanel");
-                if (setimgSzieMethod != null)
+                FrameMethod setImageSizeMethod = _mainForm.GetFrameMethod("SetImageSize", "ZENNENEX.Vispec.View.CameraPanel");
+                if (setImageSizeMethod != null)
                 {
-                    setimgSzieMethod.Invoke(imgSize);
+                    setImageSizeMethod.Invoke(imgSize);
                 }
             }));
         }
@@ -125,16 +125,16 @@ namespace ZENNENEX.XBus.TwoDMContainer
             }));
         }
 
-        public void SetTaskFileOperatorVisible(bool visibel)
+        public void SetTaskFileOperatorVisible(bool visible)
         {
             if (_mainForm == null)
                 return;
             _mainForm.Invoke(new MethodInvoker(() =>
             {
-                FrameMethod setFlopetMethod = _mainForm.GetFrameMethod("SetTaskFileOperatorVisible", "ZENNENEX.Vispec.View.TaskPanel");
-                if (setFlopetMethod != null)
+                FrameMethod setFileOperatorVisibleMethod = _mainForm.GetFrameMethod("SetTaskFileOperatorVisible", "ZENNENEX.Vispec.View.TaskPanel");
+                if (setFileOperatorVisibleMethod != null)
                 {
-                    setFlopetMethod.Invoke(visibel);
+                    setFileOperatorVisibleMethod.Invoke(visible);
                 }
             }));
         }
