@@ -28,7 +28,7 @@ namespace ZENNENEX.Vispec.Main
                 {
                     // A "vmq" tag whose first share option is neither "100" nor "200" is treated
                     // as VMQPlus.
-                    if ((productType.ToLower() == "vmq" && shareOption1 != "100" && shareOption1 != "200"))
+                    if (productType.ToLower() == "vmq" && shareOption1 != "100" && shareOption1 != "200")
                         productType = "VMQPlus";
                     if (!string.IsNullOrEmpty(productType) && oldProductType != productType)
                     {

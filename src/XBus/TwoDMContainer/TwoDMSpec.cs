@@ -269,7 +269,7 @@ namespace ZENNENEX.XBus.TwoDMContainer
             {
                 try
                 {
-                    EventInfo ev = (EventInfo)events[i];
+                    EventInfo ev = events[i];
 
                     FieldInfo field = ev.DeclaringType.GetField(ev.Name, flags);
                     if (field != null)
@@ -421,7 +421,7 @@ namespace ZENNENEX.XBus.TwoDMContainer
                             //检查数据绑定
                             if (!XBusCameraManager.DataBindingWithUI.ExistPickBinding(pick.ID))
                             {
-                                wastePickNames.Add((prim).ToString()+":"+(j+1).ToString());
+                                wastePickNames.Add(prim.ToString() + ":" + (j + 1).ToString());
                             }
                         }
                     }
